@@ -15,7 +15,9 @@ class Motor
     System.Threading.Timer casovac, infoCasovac;
     public static System.IO.StreamWriter Log;
     string ucetJmeno, ucetHeslo;
-    const string URL_SPOUSTEC = "https://hra.example/elroro2/portal/api/spoustec.php";
+    // Adresa serveru hry; ELRORO_SERVER ji nasměruje jinam
+    static readonly string SERVER = Environment.GetEnvironmentVariable("ELRORO_SERVER") ?? "https://hra.example";
+    static readonly string URL_SPOUSTEC = SERVER + "/elroro2/portal/api/spoustec.php";
     string token;
 
     public Motor(Okno o) { okno = o; }
@@ -132,11 +134,11 @@ class Motor
             try
             {
                 using (var tcp = new System.Net.Sockets.TcpClient())
-                    server = tcp.BeginConnect("hra.example", 3724, null, null).AsyncWaitHandle.WaitOne(4000) && tcp.Connected;
+                    server = tcp.BeginConnect(new Uri(SERVER).Host, 3724, null, null).AsyncWaitHandle.WaitOne(4000) && tcp.Connected;
             }
             catch { }
             // Počet hráčů ze stejného seznamu jako mapa
-            try { online = ((System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Stahni("https://hra.example/elroro2/portal/api/mapa.php"))["hraci"]).Count; } catch { }
+            try { online = ((System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Stahni(SERVER + "/elroro2/portal/api/mapa.php"))["hraci"]).Count; } catch { }
             var z = Okno.Z("info", "server", server);
             if (online >= 0) z["online"] = online;
             P(z);
@@ -147,14 +149,14 @@ class Motor
     {
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
-            try { P(Okno.Z("novinky", "polozky", new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Stahni("https://hra.example/klient/novinky.json")))); }
+            try { P(Okno.Z("novinky", "polozky", new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Stahni(SERVER + "/klient/novinky.json")))); }
             catch { P(Okno.Z("novinky", "polozky", new object[0])); }
         });
     }
 
     string[] ZjistiVerzi()
     {
-        string[] kronika = Stahni("https://hra.example/klient/verze.txt").Replace("\r", "").Split('\n');
+        string[] kronika = Stahni(SERVER + "/klient/verze.txt").Replace("\r", "").Split('\n');
         // Třetí řádek kroniky nese celkovou velikost světa
         if (kronika.Length > 2) { long napocet; if (long.TryParse(kronika[2], out napocet) && napocet > 0) znamaVelikost = Math.Max(napocet, znamaVelikost); }
         return kronika;
@@ -164,7 +166,7 @@ class Motor
     {
         var s = new List<Soubor>();
         // Řádek: cesta, url, velikost a hash oddělené tabulátorem
-        foreach (string r in Stahni("https://hra.example/klient/soubory.txt").Replace("\r", "").Split('\n'))
+        foreach (string r in Stahni(SERVER + "/klient/soubory.txt").Replace("\r", "").Split('\n'))
         {
             string[] p = r.Split('\t');
             if (p.Length >= 4 && UvnitrSlozky(p[0]) && p[3].All(Uri.IsHexDigit)) s.Add(new Soubor { Cesta = p[0], Url = p[1], Velikost = long.Parse(p[2]), Hash = p[3] });
@@ -223,8 +225,8 @@ class Motor
     static void Zastupci(string exe)
     {
         string[] cile = { System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ELRORO.lnk"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ELRORO.lnk") };
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        object shell = Activator.CreateInstance(t);
+        Type t; object shell;
+        try { t = Type.GetTypeFromProgID("WScript.Shell"); shell = Activator.CreateInstance(t); } catch { return; }
         foreach (string cil in cile)
         {
             try
@@ -253,7 +255,7 @@ class Motor
                 k.SetValue("DisplayVersion", "1.1.3");
                 k.SetValue("DisplayIcon", exe);
                 k.SetValue("InstallLocation", System.IO.Path.GetDirectoryName(exe));
-                k.SetValue("URLInfoAbout", "https://hra.example/elroro2/");
+                k.SetValue("URLInfoAbout", SERVER + "/elroro2/");
                 k.SetValue("UninstallString", "\"" + exe + "\" --odinstalovat");
                 k.SetValue("NoModify", 1);
                 k.SetValue("NoRepair", 1);
@@ -474,7 +476,7 @@ class Motor
                 {
                     if (stazeno < s.Velikost)
                     {
-                        var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://hra.example/klient/ELRORO-WOW/" + s.Url);
+                        var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(SERVER + "/klient/ELRORO-WOW/" + s.Url);
                         req.UserAgent = "IxdeMex/1.1.3";
                         req.Timeout = 30000;
                         req.ReadWriteTimeout = 60000;
@@ -583,7 +585,7 @@ class Motor
     {
         try
         {
-            var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://hra.example/elroro2/portal/api/klient_stats.php?t=" + DateTime.UtcNow.Ticks);
+            var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(SERVER + "/elroro2/portal/api/klient_stats.php?t=" + DateTime.UtcNow.Ticks);
             req.Timeout = 3000;
             req.ReadWriteTimeout = 3000;
             req.UserAgent = "IxdeMex/1.1.3";
