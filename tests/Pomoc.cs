@@ -5,10 +5,15 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Elroro
 {
+// Všechny testy jdou po sobě (jeden registr, port 3724) a po posledním skončí i náhradní server
+[CollectionDefinition("spoustec")]
+public class Spolecne : ICollectionFixture<Spolecne>, IDisposable
+{
+    public void Dispose() { Pomoc.Ukonci(); }
+}
+
 // Společné pro testy: náhradní server nad kopií světa, čistý registr a okno spouštěče ve vlastním vlákně
 public class Pomoc : IDisposable
 {
@@ -31,8 +36,9 @@ public class Pomoc : IDisposable
         Adresa = "http://127.0.0.1:" + VolnyPort();
         server = SpustServer(Svet, Adresa, "");
         Environment.SetEnvironmentVariable("ELRORO_SERVER", Adresa);
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
     }
+
+    public static void Ukonci() { server.Kill(); }
 
     public Pomoc()
     {

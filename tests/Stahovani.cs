@@ -7,6 +7,7 @@ using Xunit;
 namespace Elroro
 {
 // Stahování světa tak, jak ho spouští IxdeMex.exe --test-stahovani
+[Collection("spoustec")]
 public class Stahovani : Pomoc
 {
     [Fact]
@@ -77,6 +78,18 @@ public class Stahovani : Pomoc
         SeServerem(Svet, "--nahrava", adresa => vystup = Spoustec(adresa, "--test-stahovani", Slozka));
         Assert.Contains("\"faze\":\"ceka-na-server\"", vystup);
         Assert.True(File.Exists(Path.Combine(Slozka, "Wow.exe")));
+    }
+
+    [Fact]
+    public void Hlidani_pozna_novou_verzi_na_serveru_a_potichu_aktualizuje()
+    {
+        var motor = new Motor(null);
+        motor.TestStahovani(Slozka);
+        string mpq = Path.Combine(Svet, "Data", "elroro.MPQ");
+        File.AppendAllText(mpq, "Další díl světa.\n");
+        // Totéž, co každou minutu volá časovač z Motor.Start
+        typeof(Motor).GetMethod("Hlidej", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(motor, null);
+        Cekej(() => File.ReadAllText(Path.Combine(Slozka, "Data", "elroro.MPQ")) == File.ReadAllText(mpq), "tichá aktualizace");
     }
 }
 }
