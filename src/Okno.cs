@@ -18,6 +18,7 @@ class Okno : Form
     readonly ToolStripMenuItem schovat;
     // Strop hlasitosti hudby, dokud běží hra (0–1)
     double strop = 1;
+    string postavy = "";
 
     [System.Runtime.InteropServices.DllImport("winmm.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     static extern int mciSendString(string prikaz, System.Text.StringBuilder odpoved, int delka, IntPtr okno);
@@ -117,7 +118,7 @@ class Okno : Form
     { object v; return d != null && d.TryGetValue(klic, out v) && v != null ? v.ToString() : ""; }
 
     static string Velikost(long b)
-    { return b >= 1073741824L ? (b / 1073741824.0).ToString("0.00") + " GB" : (b / 1048576.0).ToString("0.0") + " MB"; }
+    { return b >= 1073741824L ? (b / 1073741824.0).ToString("0.00") + " GB" : b >= 1048576L ? (b / 1048576.0).ToString("0.0") + " MB" : (b / 1024.0).ToString("0.0") + " kB"; }
 
     static string Misto(long volne, long potreba)
     { return "Volné místo: " + Velikost(volne) + ", hra potřebuje: " + Velikost(potreba) + (volne < potreba ? " – nestačí!" : ""); }
@@ -173,8 +174,10 @@ class Okno : Form
                 panelUctu.Visible = prihlasen;
                 panelPrihlaseni.Visible = !prihlasen;
                 chyba.Text = Hodnota(z, "chyba");
-                var postavy = z.ContainsKey("postavy") ? ((System.Collections.IEnumerable)z["postavy"]).Cast<object>().Select(p => Hodnota(p as IDictionary<string, object>, "jmeno")) : new string[0];
-                ucet.Text = "Přihlášen: " + Hodnota(z, "jmeno") + (postavy.Any() ? "\r\n\r\nPostavy:\r\n" + string.Join("\r\n", postavy) : "");
+                // Zpráva bez postav (nové přihlášení před hrou) nechá ty, které už okno ukazuje
+                if (!prihlasen) postavy = "";
+                else if (z.ContainsKey("postavy")) postavy = string.Join("\r\n", ((System.Collections.IEnumerable)z["postavy"]).Cast<object>().Select(p => Hodnota(p as IDictionary<string, object>, "jmeno")));
+                ucet.Text = "Přihlášen: " + Hodnota(z, "jmeno") + (postavy != "" ? "\r\n\r\nPostavy:\r\n" + postavy : "");
                 break;
             case "hudba":
                 Mci("close hudba");

@@ -119,6 +119,7 @@ public class OknoTesty : Pomoc
         Assert.False(V(o, () => o.Visible));
         // Klient skončí sám: okno se vrátí a strop zmizí
         Cekej(() => V(o, () => o.Visible) && strop() == 1, "konec hry");
+        Assert.Contains("Žofka", Text(o, "ucet"));
     }
 
     [Fact]
