@@ -67,7 +67,7 @@ class Server
                 Odpovez(c, 200, Json(new Dictionary<string, object> { { "hraci", Hraci().Select(j => new Dictionary<string, object> { { "jmeno", j } }).ToArray() } }), "application/json");
             else if (cesta == "/elroro2/portal/api/klient_stats.php")
                 Odpovez(c, 200, "-- ELRORO statistiky (náhradní server), " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\nELRORO_STATS = {\n    ucty = " + ucty.Count
-                    + ",\n    online = " + Hraci().Length + ",\n    soubory = " + Seznam().Length + ",\n}\n", "text/plain");
+                    + ",\n    online = " + Hraci().Length + ",\n    soubory = " + System.IO.Directory.GetFiles(svet, "*", System.IO.SearchOption.AllDirectories).Length + ",\n}\n", "text/plain");
             else Odpovez(c, 404, "Nenalezeno.", "text/plain");
         }
         catch (Exception e)
