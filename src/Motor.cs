@@ -320,6 +320,7 @@ class Motor
         new System.Threading.Thread(() =>
         {
             try { Synchronizace(tiche); }
+            catch (Exception e) { Stav("chyba", "Aktualizace se nepovedla: " + e.Message); }
             finally { synchronizuje = false; }
         }) { IsBackground = true }.Start();
     }
@@ -609,12 +610,13 @@ class Motor
     {
         if (string.IsNullOrEmpty(ucetJmeno)) { P(Okno.Z("listek", "text", "Nejdřív se přihlas herním účtem.", "zvuk", "chyba")); return; }
         lock (zamek) { if (synchronizuje) return; synchronizuje = true; }
+        pauza = false;
         Stav("kontrola", "Ověřuji, že máš aktuální svět…");
         new System.Threading.Thread(() =>
         {
             bool hotovo = false;
             try { hotovo = Synchronizace(false); }
-            catch { }
+            catch (Exception e) { Stav("chyba", "Aktualizace se nepovedla: " + e.Message); }
             finally { synchronizuje = false; }
             if (hotovo && konec == false) SpustHru(schovat);
         }) { IsBackground = true }.Start();

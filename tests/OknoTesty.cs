@@ -73,6 +73,14 @@ public class OknoTesty : Pomoc
         File.WriteAllText(wtf, puvodni.Replace('1', '0'));
         Menu(o, "kontrola");
         Cekej(() => File.ReadAllText(wtf) == puvodni, "opravený soubor");
+        Cekej(() => V(o, () => Prvek(o, "hrat").Enabled), "připravený svět");
+        Zavri(o);
+
+        // Verzi světa nejde zapsat: okno chybu ukáže a běží dál
+        File.Delete(Path.Combine(Slozka, "elroro-verze.txt"));
+        Directory.CreateDirectory(Path.Combine(Slozka, "elroro-verze.txt"));
+        o = Otevri();
+        Cekej(() => Text(o, "stav").StartsWith("Aktualizace se nepovedla: "), "ohlášená chyba");
     }
 
     [Fact]
@@ -116,10 +124,17 @@ public class OknoTesty : Pomoc
             File.ReadAllText(Path.Combine(Slozka, "Interface", "GlueXML", "ElroroLogin.lua")));
         Assert.StartsWith("-- ", File.ReadAllText(Path.Combine(Slozka, "Interface", "GlueXML", "ElroroStats.lua")));
         Assert.False(Directory.Exists(Path.Combine(Slozka, "Cache")));
-        Assert.False(V(o, () => o.Visible));
+        Cekej(() => !V(o, () => o.Visible), "schované okno");
         // Klient skončí sám: okno se vrátí a strop zmizí
         Cekej(() => V(o, () => o.Visible) && strop() == 1, "konec hry");
         Assert.Contains("Žofka", Text(o, "ucet"));
+
+        // Pozastavené stahování a pak Hrát s chybějícím souborem: stáhne ho a hru spustí
+        var motor = (Motor)typeof(Okno).GetField("motor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+        motor.Pauza(true);
+        File.Delete(Path.Combine(Slozka, "WTF", "Config.wtf"));
+        motor.Hrat(false);
+        Cekej(() => Math.Abs(strop() - 0.3) < 1e-9, "doplněný svět a spuštěná hra");
     }
 
     [Fact]
