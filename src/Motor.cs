@@ -22,7 +22,7 @@ class Motor
 
     public Motor(Okno o) { okno = o; }
 
-    void P(System.Collections.Generic.Dictionary<string, object> z)
+    void Posli(System.Collections.Generic.Dictionary<string, object> z)
     {
         if (okno != null) okno.Posli(z);
         else if (Log != null)
@@ -32,7 +32,7 @@ class Motor
             lock (Log) { Log.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(zaznam)); Log.Flush(); }
         }
     }
-    void K() { if (okno != null) okno.Konec(); }
+    void ZavriOkno() { if (okno != null) okno.Konec(); }
 
     // Strop hlasitosti hry podle WTF/Config.wtf: hlavní hlasitost × hlasitost hudby
     double StropZvukuHry()
@@ -108,15 +108,15 @@ class Motor
         {
             const string navrhSlozky = @"C:\Games\ELRORO";
             try { ZjistiVerzi(); } catch { }
-            P(Okno.Z("start", "slozka", navrhSlozky, "volne", VolneMisto(navrhSlozky), "potreba", Potreba()));
-            P(Okno.Z("stav", "faze", "vyber"));
+            Posli(Okno.Zprava("start", "slozka", navrhSlozky, "volne", VolneMisto(navrhSlozky), "potreba", Potreba()));
+            Posli(Okno.Zprava("stav", "faze", "vyber"));
         }
         else
         {
             // Běží-li spouštěč mimo složku hotové hry, přestěhuje se do ní
             if (Slozka != ja && System.IO.File.Exists(System.IO.Path.Combine(Slozka, "IxdeMex.exe")) && JeHotovo() && PresunSeDoHry())
                 return;
-            P(Okno.Z("start", "slozka", Slozka));
+            Posli(Okno.Zprava("start", "slozka", Slozka));
             Synchronizuj(false);
         }
         casovac = new System.Threading.Timer(_ => Hlidej(), null, 60000, 60000);
@@ -139,9 +139,9 @@ class Motor
             catch { }
             // Počet hráčů ze stejného seznamu jako mapa
             try { online = ((System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Stahni(SERVER + "/elroro2/portal/api/mapa.php"))["hraci"]).Count; } catch { }
-            var z = Okno.Z("info", "server", server);
+            var z = Okno.Zprava("info", "server", server);
             if (online >= 0) z["online"] = online;
-            P(z);
+            Posli(z);
         });
     }
 
@@ -149,8 +149,8 @@ class Motor
     {
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
-            try { P(Okno.Z("novinky", "polozky", new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Stahni(SERVER + "/klient/novinky.json")))); }
-            catch { P(Okno.Z("novinky", "polozky", new object[0])); }
+            try { Posli(Okno.Zprava("novinky", "polozky", new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Stahni(SERVER + "/klient/novinky.json")))); }
+            catch { Posli(Okno.Zprava("novinky", "polozky", new object[0])); }
         });
     }
 
@@ -210,14 +210,14 @@ class Motor
                 System.IO.File.Copy(Application.ExecutablePath, cil, true);
             Zastupci(cil);
             RegistrujOdinstalaci(cil);
-            P(Okno.Z("start", "slozka", slozka));
-            P(Okno.Z("listek", "text", "Spouštěč je ve složce hry a zástupce ELRORO na ploše. Stahuji svět…"));
+            Posli(Okno.Zprava("start", "slozka", slozka));
+            Posli(Okno.Zprava("listek", "text", "Spouštěč je ve složce hry a zástupce ELRORO na ploše. Stahuji svět…"));
             Synchronizuj(false);
         }
         catch (Exception e)
         {
-            P(Okno.Z("stav", "faze", "vyber"));
-            P(Okno.Z("listek", "text", "Do složky nejde zapisovat: " + e.Message, "zvuk", "chyba"));
+            Posli(Okno.Zprava("stav", "faze", "vyber"));
+            Posli(Okno.Zprava("listek", "text", "Do složky nejde zapisovat: " + e.Message, "zvuk", "chyba"));
         }
     }
 
@@ -272,14 +272,14 @@ class Motor
         try { Program.Restartuj(cil, Slozka); }
         catch { return false; }
         konec = true;
-        K();
+        ZavriOkno();
         return true;
     }
 
     public void Pauza(bool p)
     {
         pauza = p;
-        if (p) P(Okno.Z("stav", "faze", "pauza", "text", "Stahování pozastaveno – pokračuje se tam, kde skončilo."));
+        if (p) Posli(Okno.Zprava("stav", "faze", "pauza", "text", "Stahování pozastaveno – pokračuje se tam, kde skončilo."));
         else Synchronizuj(false);
     }
 
@@ -327,9 +327,9 @@ class Motor
 
     void Stav(string faze, string text)
     {
-        var z = Okno.Z("stav", "faze", faze);
+        var z = Okno.Zprava("stav", "faze", faze);
         if (text != null) z["text"] = text;
-        P(z);
+        Posli(z);
     }
 
     string znamaVerze = "";
@@ -347,7 +347,7 @@ class Motor
         }
         catch (Exception e)
         {
-            if (JeHotovo() && !tiche) { Stav("pripraveno", null); P(Okno.Z("listek", "text", "Server teď neodpovídá – hraješ s verzí, kterou máš.")); }
+            if (JeHotovo() && !tiche) { Stav("pripraveno", null); Posli(Okno.Zprava("listek", "text", "Server teď neodpovídá – hraješ s verzí, kterou máš.")); }
             else if (!tiche) Stav("offline", "Server neodpovídá (" + e.Message + "). Zkusím to znovu.");
             return false;
         }
@@ -372,8 +372,8 @@ class Motor
             if (!ok && f.Exists && s.Cesta.Replace('\\', '/').Equals("Interface/GlueXML/ElroroStats.lua", StringComparison.OrdinalIgnoreCase)) ok = true;
             if (ok && kontrolaHashu)
             {
-                P(Okno.Z("stav", "faze", "kontrola", "text", "Kontroluji " + s.Cesta));
-                P(Okno.Z("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", 0, "soubor", "Kontroluji " + s.Cesta));
+                Posli(Okno.Zprava("stav", "faze", "kontrola", "text", "Kontroluji " + s.Cesta));
+                Posli(Okno.Zprava("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", 0, "soubor", "Kontroluji " + s.Cesta));
                 ok = HashSouboru(cesta) == s.Hash;
             }
             if (ok) { hotovo += s.Velikost; mam.Add(s.Klic); }
@@ -389,11 +389,11 @@ class Motor
             {
                 pisenPustena = true;
                 string[] smsky = { "muz-intro-navrat.mp3", "zena-intro-navrat.mp3" };
-                P(Okno.Z("hudba", "url", "hudba/" + smsky[new Random().Next(smsky.Length)]));
+                Posli(Okno.Zprava("hudba", "url", "hudba/" + smsky[new Random().Next(smsky.Length)]));
             }
             if (HraBezi())
             {
-                P(Okno.Z("listek", "text", "Je tu aktualizace ELRORO. Do spuštěné hry ji nainstalovat nejde – dokončím ji sama, jakmile hru zavřeš."));
+                Posli(Okno.Zprava("listek", "text", "Je tu aktualizace ELRORO. Do spuštěné hry ji nainstalovat nejde – dokončím ji sama, jakmile hru zavřeš."));
                 Stav("ceka-na-hru", "Aktualizace čeká na zavření hry…");
                 while (HraBezi() && !konec) System.Threading.Thread.Sleep(3000);
                 if (konec) return false;
@@ -404,7 +404,7 @@ class Motor
         znamaVerze = kronika[0];
         System.IO.File.WriteAllText(System.IO.Path.Combine(Slozka, "elroro-verze.txt"), string.Join("\n", kronika));
         UlozStav(seznam, mam, true);
-        P(Okno.Z("prubeh", "hotovo", celkem, "celkem", celkem, "rychlost", 0));
+        Posli(Okno.Zprava("prubeh", "hotovo", celkem, "celkem", celkem, "rychlost", 0));
         if (nahravaSe)
         {
             Stav("ceka-na-server", "Svět se ještě nahrává na server – stáhnuto vše, co tam je (" + Velikost(celkem) + "). Další díly si beru průběžně, nech mě běžet.");
@@ -510,14 +510,14 @@ class Motor
                                         rychl = rychl == 0 ? okamzita : rychl * 0.85 + okamzita * 0.15;
                                         posledniHotovo = hotovo;
                                         posledniCas = ted;
-                                        P(Okno.Z("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", (long)rychl, "soubor", s.Cesta));
+                                        Posli(Okno.Zprava("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", (long)rychl, "soubor", s.Cesta));
                                     }
                                     if (pauza || konec) return false;
                                 }
                             }
                         }
                     }
-                    P(Okno.Z("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", (long)rychl, "soubor", "Ověřuji " + s.Cesta));
+                    Posli(Okno.Zprava("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", (long)rychl, "soubor", "Ověřuji " + s.Cesta));
                     if (HashSouboru(cast) != s.Hash)
                     {
                         hotovo -= zapocteno;
@@ -562,7 +562,7 @@ class Motor
                         Stav("chyba", "Stahování se nedaří: " + e.Message);
                         return false;
                     }
-                    P(Okno.Z("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", 0, "soubor", "Spojení vypadlo, zkouším znovu (" + pokusy + ")…"));
+                    Posli(Okno.Zprava("prubeh", "hotovo", hotovo, "celkem", celkem, "rychlost", 0, "soubor", "Spojení vypadlo, zkouším znovu (" + pokusy + ")…"));
                     System.Threading.Thread.Sleep(Math.Min(30000, 2000 * pokusy));
                 }
             }
@@ -571,11 +571,11 @@ class Motor
         try { System.IO.Directory.Delete(tmp, true); } catch { }
         if (novySpoustec)
         {
-            P(Okno.Z("listek", "text", "Spouštěč se aktualizoval, za okamžik naběhne znovu."));
+            Posli(Okno.Zprava("listek", "text", "Spouštěč se aktualizoval, za okamžik naběhne znovu."));
             System.Threading.Thread.Sleep(1500);
             try { Program.Restartuj(System.IO.Path.Combine(Slozka, "IxdeMex.exe"), Slozka); } catch { }
             konec = true;
-            K();
+            ZavriOkno();
             return false;
         }
         return true;
@@ -608,7 +608,7 @@ class Motor
 
     public void Hrat(bool schovat)
     {
-        if (string.IsNullOrEmpty(ucetJmeno)) { P(Okno.Z("listek", "text", "Nejdřív se přihlas herním účtem.", "zvuk", "chyba")); return; }
+        if (string.IsNullOrEmpty(ucetJmeno)) { Posli(Okno.Zprava("listek", "text", "Nejdřív se přihlas herním účtem.", "zvuk", "chyba")); return; }
         lock (zamek) { if (synchronizuje) return; synchronizuje = true; }
         pauza = false;
         Stav("kontrola", "Ověřuji, že máš aktuální svět…");
@@ -633,13 +633,13 @@ class Motor
     {
         try
         {
-            if (!System.IO.File.Exists(SouborUctu)) { P(Okno.Z("ucet", "prihlasen", false)); return; }
+            if (!System.IO.File.Exists(SouborUctu)) { Posli(Okno.Zprava("ucet", "prihlasen", false)); return; }
             string r = System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(System.IO.File.ReadAllBytes(SouborUctu), ENTROPIE, System.Security.Cryptography.DataProtectionScope.CurrentUser));
             int o = r.IndexOf('\n');
             if (o < 1) return;
             ucetJmeno = r.Substring(0, o);
             ucetHeslo = r.Substring(o + 1);
-            P(Okno.Z("ucet", "prihlasen", true, "jmeno", ucetJmeno));
+            Posli(Okno.Zprava("ucet", "prihlasen", true, "jmeno", ucetJmeno));
             // Ověří uložené heslo na pozadí – kdyby je někdo změnil jinde
             string j0 = ucetJmeno, h0 = ucetHeslo;
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
@@ -648,12 +648,12 @@ class Motor
                 {
                     string z = PrihlasNaServeru(j0, h0, true);
                     if (z != null && z.IndexOf("nesedí", StringComparison.OrdinalIgnoreCase) >= 0)
-                    { Odhlas(); P(Okno.Z("ucet", "prihlasen", false, "chyba", "Uložené heslo už neplatí, přihlas se znovu.")); }
+                    { Odhlas(); Posli(Okno.Zprava("ucet", "prihlasen", false, "chyba", "Uložené heslo už neplatí, přihlas se znovu.")); }
                 }
                 catch { }
             });
         }
-        catch { P(Okno.Z("ucet", "prihlasen", false)); }
+        catch { Posli(Okno.Zprava("ucet", "prihlasen", false)); }
     }
 
     // POST JSON, vrací kód odpovědi a přečtený slovník (ať kód přijde i s chybovou hláškou)
@@ -697,9 +697,9 @@ class Motor
             token = (string)odpoved["token"];
             ucetJmeno = odpoved.ContainsKey("jmeno") ? (string)odpoved["jmeno"] : jmeno.ToUpperInvariant();
             ucetHeslo = heslo;
-            var z = Okno.Z("ucet", "prihlasen", true, "jmeno", ucetJmeno);
+            var z = Okno.Zprava("ucet", "prihlasen", true, "jmeno", ucetJmeno);
             if (posliPostavy && odpoved.ContainsKey("postavy")) z["postavy"] = odpoved["postavy"];
-            P(z);
+            Posli(z);
             return null;
         }
         if (odpoved.ContainsKey("zprava")) return (string)odpoved["zprava"];
@@ -714,16 +714,16 @@ class Motor
             try
             {
                 string z = PrihlasNaServeru(jmeno, heslo, true);
-                if (z != null) { P(Okno.Z("ucet", "prihlasen", false, "chyba", z)); return; }
+                if (z != null) { Posli(Okno.Zprava("ucet", "prihlasen", false, "chyba", z)); return; }
                 if (zapamatovat)
                 {
                     System.IO.Directory.CreateDirectory(Program.DataDir);
                     System.IO.File.WriteAllBytes(SouborUctu, System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(ucetJmeno + "\n" + ucetHeslo), ENTROPIE, System.Security.Cryptography.DataProtectionScope.CurrentUser));
                 }
                 else { try { if (System.IO.File.Exists(SouborUctu)) System.IO.File.Delete(SouborUctu); } catch { } }
-                P(Okno.Z("listek", "text", "Přihlášeno jako " + ucetJmeno + ". Hra bude mít jméno i heslo vyplněné."));
+                Posli(Okno.Zprava("listek", "text", "Přihlášeno jako " + ucetJmeno + ". Hra bude mít jméno i heslo vyplněné."));
             }
-            catch (Exception e) { P(Okno.Z("ucet", "prihlasen", false, "chyba", "Server neodpovídá: " + e.Message)); }
+            catch (Exception e) { Posli(Okno.Zprava("ucet", "prihlasen", false, "chyba", "Server neodpovídá: " + e.Message)); }
         });
     }
 
@@ -741,7 +741,7 @@ class Motor
                     Dictionary<string, object> odpoved;
                     int kod = PostJson(URL_SPOUSTEC, new Dictionary<string, string> { { "token", token ?? "" } }, out odpoved);
                     if (kod == 401 && ucetJmeno != null && PrihlasNaServeru(ucetJmeno, ucetHeslo, false) == null)
-                        P(Okno.Z("relace", "token", token));
+                        Posli(Okno.Zprava("relace", "token", token));
                 }
                 catch { }
             }
@@ -749,7 +749,7 @@ class Motor
     }
 
     public void Odhlas()
-    { token = ucetJmeno = ucetHeslo = null; try { if (System.IO.File.Exists(SouborUctu)) System.IO.File.Delete(SouborUctu); } catch { } SmazPrihlaseni(); P(Okno.Z("ucet", "prihlasen", false)); }
+    { token = ucetJmeno = ucetHeslo = null; try { if (System.IO.File.Exists(SouborUctu)) System.IO.File.Delete(SouborUctu); } catch { } SmazPrihlaseni(); Posli(Okno.Zprava("ucet", "prihlasen", false)); }
 
     static string LuaRetezec(string t)
     {
@@ -788,33 +788,33 @@ class Motor
         string exe = System.IO.Path.Combine(Slozka ?? "", "Wow.exe");
         if (!System.IO.File.Exists(exe))
         {
-            P(Okno.Z("listek", "text", "Wow.exe chybí – spusť Nastavení → Zkontrolovat soubory.", "zvuk", "chyba"));
+            Posli(Okno.Zprava("listek", "text", "Wow.exe chybí – spusť Nastavení → Zkontrolovat soubory.", "zvuk", "chyba"));
             return;
         }
         try
         {
             // Nejdřív ověřit, že server přihlášení přijme
             string chyba = PrihlasNaServeru(ucetJmeno, ucetHeslo, false);
-            if (chyba != null) { Stav("pripraveno", null); P(Okno.Z("listek", "text", "Přihlášení se nepovedlo: " + chyba, "zvuk", "chyba")); return; }
+            if (chyba != null) { Stav("pripraveno", null); Posli(Okno.Zprava("listek", "text", "Přihlášení se nepovedlo: " + chyba, "zvuk", "chyba")); return; }
         }
-        catch (Exception e) { Stav("pripraveno", null); P(Okno.Z("listek", "text", "Server neodpovídá, hru teď nespustím: " + e.Message, "zvuk", "chyba")); return; }
+        catch (Exception e) { Stav("pripraveno", null); Posli(Okno.Zprava("listek", "text", "Server neodpovídá, hru teď nespustím: " + e.Message, "zvuk", "chyba")); return; }
         SmazCache();
         ObnovStatistiky();
         ZapisPrihlaseni();
         System.Diagnostics.Process p;
         try { p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { WorkingDirectory = Slozka, UseShellExecute = true }); }
-        catch (Exception e) { P(Okno.Z("listek", "text", "Hru se nepodařilo spustit: " + e.Message, "zvuk", "chyba")); return; }
+        catch (Exception e) { Posli(Okno.Zprava("listek", "text", "Hru se nepodařilo spustit: " + e.Message, "zvuk", "chyba")); return; }
         hraBezi = true;
         Stav("hra-bezi", null);
         HlidejRelaci();
-        P(Okno.Z("relace", "token", token, "strop", StropZvukuHry()));
+        Posli(Okno.Zprava("relace", "token", token, "strop", StropZvukuHry()));
         if (schovat && okno != null) okno.Schovej();
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
             try { if (p != null) p.WaitForExit(); } catch { }
             while (HraBezi() && konec == false) System.Threading.Thread.Sleep(3000);
             hraBezi = false;
-            P(Okno.Z("relace", "token", null));
+            Posli(Okno.Zprava("relace", "token", null));
             if (konec) return;
             if (okno != null) okno.Ukaz();
             Stav("pripraveno", null);

@@ -95,7 +95,7 @@ class Okno : Form
     }
 
     // Zpráva od Motoru: z kteréhokoli vlákna
-    public static Dictionary<string, object> Z(string typ, params object[] dvojice)
+    public static Dictionary<string, object> Zprava(string typ, params object[] dvojice)
     {
         var z = new Dictionary<string, object> { { "typ", typ } };
         for (int i = 0; i + 1 < dvojice.Length; i += 2) z[(string)dvojice[i]] = dvojice[i + 1];

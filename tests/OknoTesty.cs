@@ -152,8 +152,8 @@ public class OknoTesty : Pomoc
         Assert.StartsWith("Hráčů ve hře: ", Text(o, "hraci"));
         Cekej(() => Text(o, "novinky").Contains("Zimní slunovrat v Azerothu"), "novinky");
         // Bez winmm hudba tiše nehraje, okno jede dál
-        o.Posli(Okno.Z("hudba", "url", "hudba/muz-intro-navrat.mp3"));
-        o.Posli(Okno.Z("listek", "text", "Zkouška lístku", "zvuk", "chyba"));
+        o.Posli(Okno.Zprava("hudba", "url", "hudba/muz-intro-navrat.mp3"));
+        o.Posli(Okno.Zprava("listek", "text", "Zkouška lístku", "zvuk", "chyba"));
         Cekej(() => Text(o, "listek") == "Zkouška lístku", "lístek");
     }
 }
