@@ -388,8 +388,8 @@ class Motor
             if (chybi.Sum(s => s.Velikost) > 5000000000L && !pisenPustena)
             {
                 pisenPustena = true;
-                string[] smsky = { "muz-intro-navrat.mp3", "zena-intro-navrat.mp3" };
-                Posli(Okno.Zprava("hudba", "url", "hudba/" + smsky[new Random().Next(smsky.Length)]));
+                string[] pisne = { "muz-intro-navrat.mp3", "zena-intro-navrat.mp3" };
+                Posli(Okno.Zprava("hudba", "url", "hudba/" + pisne[new Random().Next(pisne.Length)]));
             }
             if (HraBezi())
             {
@@ -664,8 +664,8 @@ class Motor
         req.ContentType = "application/json; charset=utf-8";
         req.Timeout = 15000;
         req.UserAgent = "IxdeMex/1.1.3";
-        byte[] tělo = System.Text.Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data));
-        using (System.IO.Stream proud = req.GetRequestStream()) proud.Write(tělo, 0, tělo.Length);
+        byte[] telo = System.Text.Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data));
+        using (System.IO.Stream proud = req.GetRequestStream()) proud.Write(telo, 0, telo.Length);
         string cela;
         int kod;
         try
