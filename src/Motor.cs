@@ -22,7 +22,7 @@ class Motor
 
     public Motor(Okno o) { okno = o; }
 
-    void Posli(System.Collections.Generic.Dictionary<string, object> z)
+    void Posli(Dictionary<string, object> z)
     {
         if (okno != null) okno.Posli(z);
         else if (Log != null)
@@ -138,7 +138,7 @@ class Motor
             }
             catch { }
             // Počet hráčů ze stejného seznamu jako mapa
-            try { online = ((System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Stahni(SERVER + "/elroro2/portal/api/mapa.php"))["hraci"]).Count; } catch { }
+            try { online = ((System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Stahni(SERVER + "/elroro2/portal/api/mapa.php"))["hraci"]).Count; } catch { }
             var z = Okno.Zprava("info", "server", server);
             if (online >= 0) z["online"] = online;
             Posli(z);
@@ -682,8 +682,8 @@ class Motor
             using (var cteni = new System.IO.StreamReader(odmitnuti.GetResponseStream())) cela = cteni.ReadToEnd();
             kod = (int)odmitnuti.StatusCode;
         }
-        try { odpoved = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(cela); }
-        catch { odpoved = new System.Collections.Generic.Dictionary<string, object>(); }
+        try { odpoved = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(cela); }
+        catch { odpoved = new Dictionary<string, object>(); }
         return kod;
     }
 
@@ -754,7 +754,7 @@ class Motor
     static string LuaRetezec(string t)
     {
         var o = new System.Text.StringBuilder("\"");
-        foreach (byte b in System.Text.Encoding.UTF8.GetBytes(t ?? "")) o.Append('\\').Append(((int)b).ToString("000"));
+        foreach (byte b in System.Text.Encoding.UTF8.GetBytes(t ?? "")) o.Append('\\').Append(b.ToString("000"));
         return o.Append('"').ToString();
     }
 
