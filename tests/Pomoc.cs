@@ -110,12 +110,15 @@ public class Pomoc : IDisposable
     public static void Cekej(Func<bool> podminka, string co)
     {
         var cas = System.Diagnostics.Stopwatch.StartNew();
-        while (!podminka())
+        while (!Plati(podminka))
         {
             Assert.True(cas.ElapsedMilliseconds < 60000, "Nedočkal jsem se: " + co);
             System.Threading.Thread.Sleep(50);
         }
     }
+
+    // Soubor, který motor právě nahrazuje, chvíli chybí: to ještě není hotovo
+    static bool Plati(Func<bool> podminka) { try { return podminka(); } catch (IOException) { return false; } }
 
     protected void DoRegistru(string slozka)
     {
